@@ -1,4 +1,3 @@
-using FreeSql.DataAnnotations;
 using FreeSql.Internal;
 using FreeSql.Internal.Model;
 using Microsoft.Extensions.Options;
