@@ -418,9 +418,10 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
             return DbFuc(db =>
             {
                 var query = db.Select<T>().Where(exp);
-                if (query.Count() > 0)
+                var count = query.Count();
+                if (count > 0)
                 {
-                    return query.ToDelete().ExecuteAffrows() == query.Count();
+                    return query.ToDelete().ExecuteAffrows() == count;
                 }
                 else
                 {
@@ -468,9 +469,10 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
             return DbFuc(db =>
             {
                 var query = db.Select<T>().Where(exp);
-                if (query.Count() > 0)
+                var count = query.Count();
+                if (count > 0)
                 {
-                    return query.ToDelete().ExecuteAffrows() == query.Count();
+                    return query.ToDelete().ExecuteAffrows() == count;
                 }
                 else
                 {
@@ -514,7 +516,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         {
             return DbFuc(db =>
             {
-                return db.Update<T>(obj).ExecuteAffrows() > 0;
+                return db.Update<T>().SetSource(obj).ExecuteAffrows() > 0;
             });
         }
 
@@ -668,7 +670,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         {
             return DbFuc(db =>
             {
-                return db.Update<T>(objs).ExecuteUpdated();
+                return db.Update<T>().SetSource(objs).ExecuteUpdated();
             });
         }
 
