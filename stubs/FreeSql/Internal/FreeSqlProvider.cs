@@ -126,14 +126,17 @@ namespace FreeSql.Internal
                 Expression match = Expression.Constant(primarys.Count > 0);
                 foreach (var primary in primarys)
                 {
-                    var value = item is T ? primary.GetValue(item) : item;
-                    var type = Nullable.GetUnderlyingType(primary.PropertyType) ?? primary.PropertyType;
-                    var constant = Expression.Constant(value == null ? null : Convert.ChangeType(value, type), primary.PropertyType);
+                    var constant = Expression.Constant(ToPropertyType(item is T ? primary.GetValue(item) : item, primary), primary.PropertyType);
                     match = Expression.AndAlso(match, Expression.Equal(Expression.Property(x, primary), constant));
                 }
                 body = Expression.OrElse(body, match);
             }
             return Expression.Lambda<Func<T, bool>>(body, x);
+        }
+
+        internal static object ToPropertyType(object value, PropertyInfo property)
+        {
+            return value == null ? null : Convert.ChangeType(value, Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType);
         }
 
         /// <summary>
@@ -156,8 +159,12 @@ namespace FreeSql.Internal
         {
             var table = new TableInfo();
             using var db = Open();
-            var schema = db.DataProvider.GetSchemaProvider().GetSchema(db, new LinqToDB.SchemaProvider.GetSchemaOptions { GetProcedures = false }).Tables
-                .FirstOrDefault(t => string.Equals(t.TableName, typeof(T).Name, StringComparison.OrdinalIgnoreCase));
+            var schema = db.DataProvider.GetSchemaProvider().GetSchema(db, new LinqToDB.SchemaProvider.GetSchemaOptions
+            {
+                GetProcedures = false,
+                GetForeignKeys = false,
+                LoadTable = t => string.Equals(t.Name, typeof(T).Name, StringComparison.OrdinalIgnoreCase),
+            }).Tables.FirstOrDefault();
             if (schema == null)
                 return table;
             var entity = new FluentMappingBuilder(mappingSchema).Entity<T>().HasTableName(schema.TableName);
@@ -305,7 +312,7 @@ namespace FreeSql.Internal
                     if (identity == null)
                         db.Insert(row, Included);
                     else
-                        identity.SetValue(row, Convert.ChangeType(db.InsertWithInt64Identity(row, Included), Nullable.GetUnderlyingType(identity.PropertyType) ?? identity.PropertyType));
+                        identity.SetValue(row, FreeSqlProvider.ToPropertyType(db.InsertWithInt64Identity(row, Included), identity));
                 }
                 return db.GetTable<T1>().Where(orm.WherePrimarys<T1>(source, null)).ToList();
             });
@@ -412,8 +419,10 @@ namespace FreeSql.Internal
             var identity = orm.Table<T1>().Identity;
             return typeof(T1).GetProperties()
                 .Where(p => p.CanWrite && !primarys.Contains(p) && p != identity && !ignoreColumns.Contains(p.Name)
-                    && (updateColumns == null || updateColumns.Contains(p.Name)) && !ignoreValue(p.GetValue(row)))
-                .ToDictionary(p => p.Name, p => (Expression)Expression.Constant(p.GetValue(row), p.PropertyType));
+                    && (updateColumns == null || updateColumns.Contains(p.Name)))
+                .Select(p => (Property: p, Value: p.GetValue(row)))
+                .Where(c => !ignoreValue(c.Value))
+                .ToDictionary(c => c.Property.Name, c => (Expression)Expression.Constant(c.Value, c.Property.PropertyType));
         }
 
         /// <summary>
