@@ -1,4 +1,5 @@
 using IxvoLio.Abp.FreeSql.Interfaces;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
 using System.Reflection;
@@ -55,13 +56,9 @@ namespace IxvoLio.Abp.FreeSql.Tests
             Assert.Same(repository.FreeSql, used);
 
             Exception called = null;
-            var error = Assert.Throws<Exception>(() => repository.DbAct(db => db.Ado.Query<Topic>("select * from Missing"), e => called = e));
+            var error = Assert.Throws<SqliteException>(() => repository.DbAct(db => db.Ado.Query<Topic>("select * from Missing"), e => called = e));
             Assert.Contains("Missing", error.Message);
-            Assert.Equal(called.Message, error.Message);
-
-            error = Assert.Throws<Exception>(() => repository.DbFuc<int>(db => throw new InvalidOperationException("stop"), e => called = e));
-            Assert.Equal("stop", error.Message);
-            Assert.IsType<InvalidOperationException>(called);
+            Assert.Same(called, error);
         }
 
         [Fact]

@@ -41,7 +41,7 @@ namespace IxvoLio.Abp.FreeSql.Tests
         }
 
         [Fact]
-        public void Tran_EachOverloadCommits()
+        public void Tran_EachOverloadCommits_AndFalseRollsBack()
         {
             var repository = Topics();
 
@@ -49,6 +49,8 @@ namespace IxvoLio.Abp.FreeSql.Tests
             Assert.True(repository.Tran(db => db.Insert(new Topic { Title = "b" }).ExecuteAffrows() == 1));
             Assert.True(repository.Tran(IsolationLevel.Serializable, db => { db.Insert(new Topic { Title = "c" }).ExecuteAffrows(); }));
             Assert.True(repository.Tran(IsolationLevel.ReadCommitted, db => db.Insert(new Topic { Title = "d" }).ExecuteAffrows() == 1));
+            Assert.False(repository.Tran(db => db.Insert(new Topic { Title = "x" }).ExecuteAffrows() == 0));
+            Assert.False(repository.Tran(IsolationLevel.ReadCommitted, db => db.Insert(new Topic { Title = "y" }).ExecuteAffrows() == 0));
 
             Assert.Equal(new[] { "a/0/0", "b/0/0", "c/0/0", "d/0/0" }, Rows(repository));
         }
@@ -59,7 +61,7 @@ namespace IxvoLio.Abp.FreeSql.Tests
             var repository = Topics();
             Exception called = null;
 
-            var error = Assert.Throws<Exception>(() => repository.Tran(db =>
+            var error = Assert.Throws<InvalidOperationException>(() => repository.Tran(db =>
             {
                 db.Insert(new Topic { Title = "a" }).ExecuteAffrows();
                 db.Update<Topic>().Where(x => true).Set(x => x.Clicks, 5).ExecuteAffrows();
@@ -68,7 +70,7 @@ namespace IxvoLio.Abp.FreeSql.Tests
             }, e => called = e));
 
             Assert.Equal("stop", error.Message);
-            Assert.IsType<InvalidOperationException>(called);
+            Assert.Same(error, called);
             Assert.Empty(Rows(repository));
         }
     }

@@ -13,8 +13,8 @@ namespace IxvoLio.Abp.FreeSql.Tests
 
             Assert.True(repository.Insert(new Topic { Title = "a" }));
             Assert.Equal(1, await repository.InsertAsync(new Topic { Title = "b" }));
-            Assert.True(repository.Insert<Topic>(new List<Topic> { new Topic { Title = "c" }, new Topic { Title = "d" } }));
-            Assert.Equal(2, await repository.InsertAsync<Topic>(new List<Topic> { new Topic { Title = "e" }, new Topic { Title = "f" } }));
+            Assert.True(repository.Insert(new List<Topic> { new Topic { Title = "c" }, new Topic { Title = "d" } }));
+            Assert.Equal(2, await repository.InsertAsync(new List<Topic> { new Topic { Title = "e" }, new Topic { Title = "f" } }));
             Assert.True(repository.Insert(new Topic { Title = "g" }, new Topic { Title = "h" }));
 
             Assert.Equal("abcdefgh", string.Concat(repository.Query<Topic>("select * from Topic order by Id").Select(t => t.Title)));
@@ -40,7 +40,7 @@ namespace IxvoLio.Abp.FreeSql.Tests
         {
             var repository = Topics();
             var topic = new Topic { Title = "t", Clicks = 5, Score = 1 };
-            var topics = new[] { topic };
+            var topics = new List<Topic> { topic };
 
             Assert.True(repository.InsertIgnoreColumns(topic, new[] { "Title" }));
             Assert.True(repository.InsertIgnoreColumns(topic, x => new { x.Title, x.Score }));
@@ -62,9 +62,7 @@ namespace IxvoLio.Abp.FreeSql.Tests
             repository.InsertExecuteSqlBulkCopy(new[] { new Topic { Title = "a" }, new Topic { Title = "b" } }, SqlBulkCopyOptions.CheckConstraints, 1, 30);
             Assert.Equal(new[] { "a/0/0", "b/0/0" }, Rows(repository));
 
-            repository.InsertSqlBulkCopyAsync(new[] { new Topic { Title = "c" } });
-            for (var i = 0; i < 100 && repository.Count<Topic>(x => true) < 3; i++)
-                await Task.Delay(50);
+            await repository.InsertSqlBulkCopyAsync(new[] { new Topic { Title = "c" } });
             Assert.Equal(new[] { "a/0/0", "b/0/0", "c/0/0" }, Rows(repository));
         }
 
@@ -82,7 +80,7 @@ namespace IxvoLio.Abp.FreeSql.Tests
             Assert.True(repository.Delete<Topic>((object)new[] { rows[6] }));
             Assert.True(repository.Delete<Topic>(x => x.Id == 8));
             Assert.True(repository.Delete(rows[8]));
-            Assert.True(repository.Delete<Topic>(new List<Topic> { rows[9] }));
+            Assert.True(repository.Delete(new List<Topic> { rows[9] }));
             Assert.True(repository.DeleteFromSelected<Topic>(x => x.Id == 11));
             Assert.Empty(Rows(repository));
 

@@ -1,6 +1,7 @@
 using FreeSql;
 using Microsoft.Data.SqlClient;
 using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
 using System.Data;
 
 namespace IxvoLio.Abp.FreeSql.Interfaces
@@ -130,6 +131,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <typeparam name="T"></typeparam>
         /// <param name="objs"></param>
         /// <returns></returns>
+        [OverloadResolutionPriority(1)]
         public virtual bool Insert<T>(IEnumerable<T> objs) where T : class, new()
         {
             return DbFuc(db =>
@@ -144,6 +146,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <typeparam name="T"></typeparam>
         /// <param name="objs"></param>
         /// <returns></returns>
+        [OverloadResolutionPriority(1)]
         public virtual async Task<int> InsertAsync<T>(IEnumerable<T> objs) where T : class, new()
         {
             return await DbFuc(db =>
@@ -216,9 +219,9 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="objs"></param>
-        public virtual void InsertSqlBulkCopyAsync<T>(IEnumerable<T> objs, SqlBulkCopyOptions copyOptions = SqlBulkCopyOptions.Default, int? batchSize = null, int? bulkCopyTimeout = null) where T : class, new()
+        public virtual async Task InsertSqlBulkCopyAsync<T>(IEnumerable<T> objs, SqlBulkCopyOptions copyOptions = SqlBulkCopyOptions.Default, int? batchSize = null, int? bulkCopyTimeout = null) where T : class, new()
         {
-            DbAct(db => db.Insert(objs).ExecuteSqlBulkCopyAsync(copyOptions, batchSize, bulkCopyTimeout));
+            await DbFuc(db => db.Insert(objs).ExecuteSqlBulkCopyAsync(copyOptions, batchSize, bulkCopyTimeout));
         }
 
 
@@ -265,6 +268,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <param name="objs"></param>
         /// <param name="ignoreColumns">需要忽略插入的列,传字段属性名数组格式string[]{"Id","CreateTime"}</param>
         /// <returns></returns>
+        [OverloadResolutionPriority(1)]
         public virtual bool InsertIgnoreColumns<T>(IEnumerable<T> objs, string[] ignoreColumns) where T : class, new()
         {
             return DbFuc(db =>
@@ -333,6 +337,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <param name="objs"></param>
         /// <param name="insertColumns">仅插入的列,传字段属性名数组格式string[]{"Id","CreateTime"}</param>
         /// <returns></returns>
+        [OverloadResolutionPriority(1)]
         public virtual bool InsertColumns<T>(IEnumerable<T> objs, string[] insertColumns) where T : class, new()
         {
             return DbFuc(db =>
@@ -450,6 +455,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <typeparam name="T"></typeparam>
         /// <param name="objs"></param>
         /// <returns></returns>
+        [OverloadResolutionPriority(1)]
         public virtual bool Delete<T>(IEnumerable<T> objs) where T : class, new()
         {
             return DbFuc(db =>
@@ -910,8 +916,10 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
             return DbFuc(db =>
             {
                 bool IsOk = false;
+                var rollback = new Exception();//返回false时抛出，使事务回滚
 
-                db.Transaction(() => { IsOk = tranFunc(db); });
+                try { db.Transaction(() => { if (!(IsOk = tranFunc(db))) throw rollback; }); }
+                catch (Exception ex) when (ex == rollback) { }
 
                 return IsOk;
 
@@ -953,11 +961,17 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
             return DbFuc(db =>
             {
                 bool isOk = false;
+                var rollback = new Exception();//返回false时抛出，使事务回滚
 
-                db.Transaction(IsolationLevel, () =>
+                try
                 {
-                    isOk = tranFunc(db);
-                });
+                    db.Transaction(IsolationLevel, () =>
+                    {
+                        isOk = tranFunc(db);
+                        if (!isOk) throw rollback;
+                    });
+                }
+                catch (Exception ex) when (ex == rollback) { }
 
                 return isOk;
             }, errorCallBack);
@@ -987,7 +1001,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
             {
                 callBack?.Invoke(ex);
 
-                throw new Exception(ex.Message);
+                throw;
             }
         }
 
@@ -1006,7 +1020,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
             {
                 callBack?.Invoke(ex);
 
-                throw new Exception(ex.Message);
+                throw;
             }
         }
 

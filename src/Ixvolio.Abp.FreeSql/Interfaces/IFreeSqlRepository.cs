@@ -1,6 +1,7 @@
 using FreeSql;
 using Microsoft.Data.SqlClient;
 using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
 
 namespace IxvoLio.Abp.FreeSql.Interfaces
 {
@@ -48,11 +49,13 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <summary>
         /// 插入多条 返回是否成功
         /// </summary>
+        [OverloadResolutionPriority(1)]
         bool Insert<T>(IEnumerable<T> objs) where T : class, new();
 
         /// <summary>
         /// 插入多条 返回影响行
         /// </summary>
+        [OverloadResolutionPriority(1)]
         Task<int> InsertAsync<T>(IEnumerable<T> objs) where T : class, new();
 
         /// <summary>
@@ -78,7 +81,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <summary>
         /// 插入多条(SqlBulkCopy 异步)
         /// </summary>
-        void InsertSqlBulkCopyAsync<T>(IEnumerable<T> objs, SqlBulkCopyOptions copyOptions = SqlBulkCopyOptions.Default, int? batchSize = null, int? bulkCopyTimeout = null) where T : class, new();
+        Task InsertSqlBulkCopyAsync<T>(IEnumerable<T> objs, SqlBulkCopyOptions copyOptions = SqlBulkCopyOptions.Default, int? batchSize = null, int? bulkCopyTimeout = null) where T : class, new();
 
         /// <summary>
         /// 插入忽略某些列
@@ -93,6 +96,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <summary>
         /// 插入忽略某些列
         /// </summary>
+        [OverloadResolutionPriority(1)]
         bool InsertIgnoreColumns<T>(IEnumerable<T> objs, string[] ignoreColumns) where T : class, new();
 
         /// <summary>
@@ -113,6 +117,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <summary>
         /// 插入指定列
         /// </summary>
+        [OverloadResolutionPriority(1)]
         bool InsertColumns<T>(IEnumerable<T> objs, string[] insertColumns) where T : class, new();
 
         /// <summary>
@@ -152,6 +157,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <summary>
         /// 指定实体批量删除
         /// </summary>
+        [OverloadResolutionPriority(1)]
         bool Delete<T>(IEnumerable<T> objs) where T : class, new();
 
         /// <summary>
