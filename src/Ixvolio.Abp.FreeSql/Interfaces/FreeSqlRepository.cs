@@ -710,7 +710,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <param name="exp"></param>
         /// <param name="columnExp">排序的列 x=>x.Id</param>
         /// <returns></returns>
-        public virtual List<T> Query<T, cloumn>(Expression<Func<T, bool>> exp, Expression<Func<T, cloumn>> columnExp) where T : class, new()
+        public virtual List<T> Query<T, C>(Expression<Func<T, bool>> exp, Expression<Func<T, C>> columnExp) where T : class, new()
         {
             return DbFuc(db =>
             {

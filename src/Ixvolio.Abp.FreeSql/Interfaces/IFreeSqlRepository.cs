@@ -236,7 +236,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         /// <summary>
         /// 根据条件查询并排序
         /// </summary>
-        List<T> Query<T, cloumn>(Expression<Func<T, bool>> exp, Expression<Func<T, cloumn>> columnExp) where T : class, new();
+        List<T> Query<T, C>(Expression<Func<T, bool>> exp, Expression<Func<T, C>> columnExp) where T : class, new();
 
         /// <summary>
         /// 执行自定义SQL
