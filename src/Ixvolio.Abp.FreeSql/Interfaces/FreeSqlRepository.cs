@@ -25,16 +25,11 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
                 {
                     if (Enum.TryParse(option.DBType, out DataType dbtype))
                     {
-                        IdleBus_freeSql.TryRegister(option.DBIndex, () =>
-                        {
-                            IFreeSql db = new FreeSqlBuilder()
+                        IdleBus_freeSql.TryRegister(option.DBIndex, () => new FreeSqlBuilder()
                             .UseConnectionString(dbtype, option.DBConn)
                             .UseConfigEntityFromDbFirst(true)//从数据库同步特性
                             .UseLazyLoading(option.UseLazyLoading.GetValueOrDefault())//支持cs文件编译后，能读取对应属性的虚属性
-                            .Build();
-
-                            return db;
-                        });
+                            .Build());
                     }
                 }
             });
@@ -847,7 +842,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
             return DbFuc(db =>
             {
                 return db.Select<T>().Max(exp);
-            }); ;
+            });
         }
 
         /// <summary>
@@ -894,13 +889,9 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         {
             return DbFuc(db =>
             {
-                bool blnResult = false;
-
                 db.Transaction(() => tranAct(db));
 
-                blnResult = true;
-
-                return blnResult;
+                return true;
             }, errorCallBack);
 
         }
@@ -938,13 +929,9 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         {
             return DbFuc(db =>
             {
-                bool blnResult = false;
-
                 db.Transaction(IsolationLevel, () => tranAct(freeSql));
 
-                blnResult = true;
-
-                return blnResult;
+                return true;
 
             }, errorCallBack);
         }
