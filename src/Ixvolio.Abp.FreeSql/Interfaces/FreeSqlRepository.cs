@@ -906,13 +906,13 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
         {
             return DbFuc(db =>
             {
-                bool IsOk = false;
+                bool isOk = false;
                 var rollback = new Exception();//返回false时抛出，使事务回滚
 
-                try { db.Transaction(() => { if (!(IsOk = tranFunc(db))) throw rollback; }); }
+                try { db.Transaction(() => { if (!(isOk = tranFunc(db))) throw rollback; }); }
                 catch (Exception ex) when (ex == rollback) { }
 
-                return IsOk;
+                return isOk;
 
             }, errorCallBack);
 
@@ -970,7 +970,7 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
 
         #endregion
 
-        #region ---------- TargetParams 
+        #region ---------- 操作数据库
 
 
         /// <summary>
