@@ -909,7 +909,14 @@ namespace IxvoLio.Abp.FreeSql.Interfaces
                 bool isOk = false;
                 var rollback = new Exception();//返回false时抛出，使事务回滚
 
-                try { db.Transaction(() => { if (!(isOk = tranFunc(db))) throw rollback; }); }
+                try
+                {
+                    db.Transaction(() =>
+                    {
+                        isOk = tranFunc(db);
+                        if (!isOk) throw rollback;
+                    });
+                }
                 catch (Exception ex) when (ex == rollback) { }
 
                 return isOk;
